@@ -149,7 +149,7 @@ public static class ConfigMerger
             foreach (var pair in table)
                 if (pair.Value is string text && (text.StartsWith('\n') || text.StartsWith('\r')) &&
                     metadata.TryGetProperty(pair.Key, out var property) && property is not null)
-                    (property.DisplayKind, property.StringStyle) = (TomlPropertyDisplayKind.None, (TomlStringStyle?)null);
+                    (property.DisplayKind, property.StringStyle) = (TomlPropertyDisplayKind.Default, (TomlStringStyle?)null);
         // Only top-level tables that contain table arrays at some depth are copied into a new
         // table. The copy carries the same metadata and the same order of keys.
         if (table.Kind != ObjectKind.Table || !ContainsTableArray(table)) return table;

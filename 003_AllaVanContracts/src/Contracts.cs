@@ -160,3 +160,65 @@ public sealed record SmallFileBundle
     public long Size { get; init; }
     public List<string> ContentHashes { get; init; } = [];
 }
+
+public sealed record PackRelease
+{
+    public int SchemaVersion { get; init; }
+    public string PackId { get; init; } = "";
+    public long Sequence { get; init; }
+    public string ReleaseId { get; init; } = "";
+    public string MinecraftVersion { get; init; } = "";
+    public string NeoForgeVersion { get; init; } = "";
+    public List<PackFile> Files { get; init => field = value ?? []; } = [];
+    public SmallFileBundle? SmallFileBundle { get; init; }
+}
+
+/// <summary>
+/// One managed path of a release. A path ending in "/" is a folder; a file with SourceSha256 is
+/// built from that source archive with ZipReplacements.
+/// </summary>
+public sealed record PackFile
+{
+    public required string Path { get; init; }
+    public required string Sha256 { get; init; }
+    public long Size { get; init; }
+    public string Policy { get; init; } = "authoritative";
+    public string Url { get; init; } = "";
+    public string? SourceSha256 { get; init; }
+    public List<ZipReplacement> ZipReplacements { get; init => field = value ?? []; } = [];
+}
+
+public sealed record BinaryEdit(int Offset, string ExpectedBase64, string ReplacementBase64);
+
+public static class PackPaths
+{
+    private static readonly HashSet<string> ReservedNames = new(
+        ["CON", "PRN", "AUX", "NUL", .. Enumerable.Range(1, 9).SelectMany(n => new[] { "COM" + n, "LPT" + n })],
+        StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Accepts only a relative "/"-separated path that stays inside the folder it is joined to and
+    /// names the same file on every file system, so a release can neither escape the game folder
+    /// nor reach one file under two spellings.
+    /// </summary>
+    public static void Validate(string path, bool allowDirectories)
+    {
+        if (string.IsNullOrEmpty(path) || path.Contains('\\') || path.StartsWith('/') || Path.IsPathRooted(path))
+            throw new InvalidDataException("Invalid pack path.");
+        // A trailing slash marks a folder, which only release entries may name.
+        if (path.EndsWith('/'))
+        {
+            if (!allowDirectories) throw new InvalidDataException("Invalid pack path.");
+            path = path[..^1];
+        }
+        foreach (var segment in path.Split('/'))
+        {
+            // Windows drops a trailing dot or space and ignores the extension of a device name,
+            // so those segments would alias another file or a device.
+            if (segment.Length == 0 || segment is "." or ".." || segment.EndsWith('.') || segment.EndsWith(' ') ||
+                segment.Any(c => c < 32 || c is '<' or '>' or ':' or '"' or '|' or '?' or '*') ||
+                ReservedNames.Contains(segment.Split('.')[0]))
+                throw new InvalidDataException("Invalid pack path.");
+        }
+    }
+}
