@@ -33,7 +33,7 @@ namespace AllaVan.Launcher
                 var preview = false;
                 try
                 {
-                    var window = new MainWindow(paths, forceConfigure: false, previewMode: true);
+                    var window = new MainWindow(paths, forceConfigure: false, preview: true);
                     var previewRoot = (FrameworkElement)window.Content;
 
                     var outputSize = new Size(650, 480);

@@ -131,8 +131,9 @@ public sealed class LauncherService {
         return NetworkRetry.RunAsync(
             "Checking for pack updates",
             settings.ServiceUri(),
-            cancellationToken: cancellationToken,
-            operation: FetchLatestOnceAsync);
+            null,
+            FetchLatestOnceAsync,
+            cancellationToken);
     }
 
     private async Task<PackRelease> FetchLatestOnceAsync(CancellationToken cancellationToken) {

@@ -6,6 +6,39 @@ public sealed class LauncherStartupMonitor
     private TimeSpan? exitObserved;
 
     /// <summary>
+    /// The stage of the --prepare-game run that Prism started, from the last of its log lines
+    /// written since the launch began.
+    /// </summary>
+    public static PreLaunchVerification ReadVerificationStage(LauncherPaths paths, DateTimeOffset since)
+    {
+        var path = Path.Combine(paths.LogRoot, "launcher.log");
+        if (!File.Exists(path)) return PreLaunchVerification.Unknown;
+        string text;
+        using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+        {
+            // Only the tail can hold this launch's lines, so a long log is not read whole.
+            stream.Seek(Math.Max(0, stream.Length - 64 * 1024), SeekOrigin.Begin);
+            text = new StreamReader(stream).ReadToEnd();
+        }
+        var stage = PreLaunchVerification.Unknown;
+        foreach (var line in text.Split('\n'))
+        {
+            var space = line.IndexOf(' ');
+            if (space < 0 || !DateTimeOffset.TryParse(line[..space], null, System.Globalization.DateTimeStyles.RoundtripKind, out var time) || time < since)
+                continue;
+            stage = line[(space + 1)..].TrimEnd('\r') switch
+            {
+                "Pre-launch verification started." => PreLaunchVerification.Checking,
+                "Pre-launch repair started." => PreLaunchVerification.Repairing,
+                "Pre-launch verification passed." => PreLaunchVerification.Passed,
+                "Pre-launch verification failed." => PreLaunchVerification.Failed,
+                _ => stage,
+            };
+        }
+        return stage;
+    }
+
+    /// <summary>
     /// Reports one status per poll; elapsed is time since launch and drives the displayed clock and
     /// the 10-second exit grace.
     /// </summary>
@@ -100,6 +133,15 @@ public sealed class LauncherStartupMonitor
                 $"Preparing Java 21, game libraries, and the final launch check. Elapsed {clock}.")
         };
     }
+}
+
+public enum PreLaunchVerification
+{
+    Unknown,
+    Checking,
+    Repairing,
+    Passed,
+    Failed,
 }
 
 public sealed record LauncherStartupUpdate(string Status, string Detail,

@@ -28,6 +28,14 @@ public static partial class LegacyShortcutMigration
         SamePath(target, Path.Combine(localAppData, "AllaVan", "launcher", "AllaVan.Launcher.exe")) &&
         SamePath(workingDirectory, Path.Combine(localAppData, "AllaVan", "launcher"));
 
+    /// <summary>
+    /// The same full path, ignoring case and a trailing separator; an empty path matches nothing.
+    /// </summary>
+    public static bool SamePath(string a, string? b) =>
+        !string.IsNullOrWhiteSpace(a) && !string.IsNullOrWhiteSpace(b) &&
+        string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)),
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)), StringComparison.OrdinalIgnoreCase);
+
     public static void RetireOwnedShortcut(LauncherPaths paths)
     {
         var executable = Environment.ProcessPath;

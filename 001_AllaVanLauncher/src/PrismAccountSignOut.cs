@@ -153,6 +153,43 @@ public sealed partial class PrismAccountSignOut(LauncherPaths paths, IManagedPro
         }
     }
 
+    /// <summary>
+    /// Drops the Microsoft accounts and keeps every other account and property as it was.
+    /// </summary>
+    public static (byte[] Bytes, int Removed) RemoveMicrosoftAccounts(byte[] accountBytes)
+    {
+        JsonDocument document;
+        try { document = JsonDocument.Parse(accountBytes); }
+        catch (JsonException) { throw InvalidAccounts(); }
+        using (document)
+        {
+            var accounts = ValidateAccountStorage(document.RootElement);
+            var removed = accounts.EnumerateArray().Count(account => account.GetProperty("type").GetString() == "MSA");
+            if (removed == 0)
+                return (accountBytes.ToArray(), 0);
+            using var output = new MemoryStream();
+            using (var writer = new Utf8JsonWriter(output, new JsonWriterOptions { Indented = true }))
+            {
+                writer.WriteStartObject();
+                foreach (var property in document.RootElement.EnumerateObject())
+                {
+                    if (property.Name != "accounts")
+                    {
+                        property.WriteTo(writer);
+                        continue;
+                    }
+                    writer.WriteStartArray("accounts");
+                    foreach (var account in accounts.EnumerateArray())
+                        if (account.GetProperty("type").GetString() != "MSA")
+                            account.WriteTo(writer);
+                    writer.WriteEndArray();
+                }
+                writer.WriteEndObject();
+            }
+            return (output.ToArray(), removed);
+        }
+    }
+
     private static JsonElement ValidateAccountStorage(JsonElement root)
     {
         // Only format version 3 with at most 256 accounts is accepted. Duplicate property names

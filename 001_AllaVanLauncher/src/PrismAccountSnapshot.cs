@@ -23,6 +23,39 @@ public sealed class PrismAccountSnapshot
     public bool HasNewLicensedProfileComparedTo(PrismAccountSnapshot before)
         => eligibleProfiles.Except(before.eligibleProfiles).Any();
 
+    /// <summary>
+    /// A profile counts when its account is a Microsoft one with a profile id and an entitlement
+    /// that owns the game. A missing, oversized, linked or malformed file reads as Empty.
+    /// </summary>
+    public static PrismAccountSnapshot Read(LauncherPaths paths)
+    {
+        var path = Path.Combine(paths.PrismRoot, "accounts.json");
+        try
+        {
+            if (!File.Exists(path) || (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0 ||
+                new FileInfo(path).Length > 2_097_152)
+                return Empty;
+            using var document = JsonDocument.Parse(File.ReadAllBytes(path));
+            if (document.RootElement.ValueKind != JsonValueKind.Object ||
+                !document.RootElement.TryGetProperty("accounts", out var accounts) || accounts.ValueKind != JsonValueKind.Array)
+                return Empty;
+            var profiles = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var account in accounts.EnumerateArray())
+                if (account.ValueKind == JsonValueKind.Object &&
+                    StringField(account, "type", out var type) && type == "MSA" &&
+                    account.TryGetProperty("profile", out var profile) && profile.ValueKind == JsonValueKind.Object &&
+                    StringField(profile, "id", out var id) && id.Length > 0 &&
+                    account.TryGetProperty("entitlement", out var entitlement) && entitlement.ValueKind == JsonValueKind.Object &&
+                    TrueField(entitlement, "ownsMinecraft"))
+                    profiles.Add(id);
+            return new PrismAccountSnapshot(profiles);
+        }
+        catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException)
+        {
+            return Empty;
+        }
+    }
+
     internal bool SameProfiles(PrismAccountSnapshot other)
         => eligibleProfiles.SetEquals(other.eligibleProfiles);
 
