@@ -170,7 +170,8 @@ public sealed class UpdateService : IDisposable
             Files = files, SmallFileBundle = bundle,
         };
         ReleaseJson.Validate(release);
-        var installer = description.LauncherInstaller is { } name && description.LauncherVersion is { } version
+        var installer = description.LauncherInstaller is { } name && description.LauncherVersion is { } version &&
+                        File.Exists(Path.Combine(folder, name))
             ? (version, File.ReadAllBytes(Path.Combine(folder, name)))
             : ((string, byte[])?)null;
         return new Pack(release, blobs, installer);
