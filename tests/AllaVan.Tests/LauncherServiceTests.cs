@@ -36,7 +36,7 @@ public sealed class LauncherServiceTests : IDisposable
         launcherExecutable: Path.Combine(pack.Root, "AllaVan.Launcher.exe"),
         readMemory: () => new MachineMemory(16384, 16000));
 
-    public static void SignIn(LauncherPaths paths, string type = "MSA", bool owns = true, string id = "f00d")
+    internal static void SignIn(LauncherPaths paths, string type = "MSA", bool owns = true, string id = "f00d")
     {
         Directory.CreateDirectory(paths.PrismRoot);
         File.WriteAllText(Path.Combine(paths.PrismRoot, "accounts.json"), JsonSerializer.Serialize(new
