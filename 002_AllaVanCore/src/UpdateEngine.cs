@@ -119,9 +119,11 @@ public sealed class UpdateEngine(HttpClient client)
                 var local = await HashFileAsync(state.Target(file.Path), cancellationToken);
                 if (local != file.Sha256 && (local is null || file.Policy != "default")) changes.Add(new Change(file.Path, file));
             }
+        // A dropped default or merge file holds the player's own settings, so only a dropped
+        // authoritative file is removed.
         var managed = release.Files.Select(file => file.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var dropped in previous?.Files ?? [])
-            if (!dropped.Path.EndsWith('/') && !managed.Contains(dropped.Path) && File.Exists(state.Target(dropped.Path)))
+            if (dropped.Policy == "authoritative" && !dropped.Path.EndsWith('/') && !managed.Contains(dropped.Path) && File.Exists(state.Target(dropped.Path)))
                 changes.Add(new Change(dropped.Path, null));
 
         await DownloadMissingAsync(state, release, serviceBase, changes.Select(change => change.File).OfType<PackFile>(), progress, cancellationToken);
@@ -146,13 +148,6 @@ public sealed class UpdateEngine(HttpClient client)
         var journal = new List<JournalEntry>();
         for (var index = 0; index < changes.Count; index++)
         {
-            progress?.Report(new UpdateProgress("Preparing update", "Preparing recovery backups", index, changes.Count));
-            var target = state.Target(changes[index].Path);
-            journal.Add(new JournalEntry(changes[index].Path, File.Exists(target)));
-            if (File.Exists(target)) File.Copy(target, state.Backup(index));
-        }
-        for (var index = 0; index < changes.Count; index++)
-        {
             progress?.Report(new UpdateProgress("Preparing update", "Preparing file changes", index, changes.Count));
             if (changes[index] is { Merged: { } merged }) await File.WriteAllBytesAsync(state.Staged(index), merged, cancellationToken);
             else if (changes[index].File is { } file)
@@ -164,6 +159,13 @@ public sealed class UpdateEngine(HttpClient client)
                     throw new InvalidDataException("The download cache held a damaged file. Try again.");
                 }
             }
+        }
+        for (var index = 0; index < changes.Count; index++)
+        {
+            progress?.Report(new UpdateProgress("Preparing update", "Preparing recovery backups", index, changes.Count));
+            var target = state.Target(changes[index].Path);
+            journal.Add(new JournalEntry(changes[index].Path, File.Exists(target)));
+            if (File.Exists(target)) File.Copy(target, state.Backup(index));
         }
         progress?.Report(new UpdateProgress("Preparing update", "Saving verified release metadata", 0, 0));
         await File.WriteAllBytesAsync(state.NewRecord, ReleaseJson.SerializeInstallationIdentity(release), cancellationToken);
@@ -232,8 +234,9 @@ public sealed class UpdateEngine(HttpClient client)
         var missing = needed.Where(file => !File.Exists(Path.Combine(state.Cache, file.Sha256)))
             .DistinctBy(file => file.Sha256).ToList();
         // The bundle can only hold hosted small files; what it did not bring comes one by one.
-        var imported = await HostedContentBundle.TryAcquireAsync(client, state.Cache, release, serviceBase,
-            missing.Where(file => file.SourceSha256 is null).ToList(), progress, cancellationToken);
+        var imported = await NetworkRetry.RunAsync("Downloading pack files", serviceBase, "Pack support files", token =>
+            HostedContentBundle.TryAcquireAsync(client, state.Cache, release, serviceBase,
+                missing.Where(file => file.SourceSha256 is null).ToList(), progress, token), cancellationToken);
         missing.RemoveAll(file => imported.Contains(file.Sha256));
 
         long done = 0, total = missing.Sum(file => file.Size);

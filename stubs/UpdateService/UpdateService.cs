@@ -144,9 +144,13 @@ public sealed class UpdateService : IDisposable
             .OrderBy(file => file.Path, StringComparer.Ordinal).ToList();
 
         // With 32 or more hosted small files, they are also offered as one bundle, named by hash.
+        // The bundle keeps within ReleaseJson.Validate's bounds (10,000 hashes and 16 MiB, counting
+        // each entry's two zip headers as 256 bytes); the files past them come one by one.
         SmallFileBundle? bundle = null;
+        long bundled = 0;
         var small = files.Where(file => file.Size <= 16 * 1024 && file.SourceSha256 is null && !file.Path.EndsWith('/'))
-            .Select(file => file.Sha256).Distinct().Order(StringComparer.Ordinal).ToList();
+            .DistinctBy(file => file.Sha256).OrderBy(file => file.Sha256, StringComparer.Ordinal)
+            .TakeWhile(file => (bundled += file.Size + 256) <= 16 * 1024 * 1024).Take(10_000).Select(file => file.Sha256).ToList();
         if (small.Count >= 32)
         {
             using var zip = new MemoryStream();

@@ -33,14 +33,27 @@ public sealed class UpdateEngineTests : IDisposable
         Assert.True(await Engine().VerifyAsync(release, pack.GameRoot, default));
         Assert.Equal(["Checking files", "Downloading", "Preparing update", "Installing", "Verifying", "Ready"],
             rows.Select(row => row.Status).Distinct());
+        // The order of OverallProgressDisplay's bands.
+        Assert.Equal(["Preparing file changes", "Preparing recovery backups", "Saving verified release metadata"],
+            rows.Where(row => row.Status == "Preparing update").Select(row => row.Detail).Distinct());
+    }
+
+    /// <summary>Fails the first request as a reset connection does, then passes requests on.</summary>
+    private sealed class ResetFirstRequest() : DelegatingHandler(new HttpClientHandler())
+    {
+        private int requests;
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            ++requests == 1 ? throw new HttpRequestException("connection reset") : base.SendAsync(request, cancellationToken);
     }
 
     [Fact]
-    public async Task HostedSmallFilesComeInTheBundle()
+    public async Task HostedSmallFilesComeInTheBundleAfterAResetConnection()
     {
         for (var index = 0; index < 40; index++) pack.Publish($"config/s{index}.txt", "small " + index);
         var rows = new List<UpdateProgress>();
-        var release = await ApplyLatestAsync(new SyncProgress(rows.Add));
+        var release = await pack.LatestAsync();
+        using var client = new HttpClient(new ResetFirstRequest());
+        await new UpdateEngine(client).ApplyAsync(release, pack.Service, pack.GameRoot, new SyncProgress(rows.Add));
         Assert.NotNull(release.SmallFileBundle);
         Assert.Contains(rows, row => row.Detail == "Pack support files");
         Assert.DoesNotContain(rows, row => row.Status == "Downloading" && row.Detail != "Pack support files");
@@ -61,9 +74,13 @@ public sealed class UpdateEngineTests : IDisposable
     [Fact]
     public async Task PoliciesKeepThePlayersFilesAndDropRemovedOnes()
     {
-        pack.Describe(1, new Dictionary<string, object> { ["config/a.json"] = new { policy = "merge" }, ["options.txt"] = new { policy = "default" } });
+        pack.Describe(1, new Dictionary<string, object>
+        {
+            ["config/a.json"] = new { policy = "merge" }, ["options.txt"] = new { policy = "default" }, ["servers.txt"] = new { policy = "default" },
+        });
         pack.Publish("config/a.json", """{"volume": 1, "view": 8}""");
         pack.Publish("options.txt", "published");
+        pack.Publish("servers.txt", "published");
         pack.Publish("mods/old.jar", "old");
         await ApplyLatestAsync();
         File.WriteAllText(pack.Game("config/a.json"), """{"volume": 5, "view": 8}""");
@@ -72,6 +89,7 @@ public sealed class UpdateEngineTests : IDisposable
         pack.Publish("config/a.json", """{"volume": 1, "view": 12}""");
         pack.Publish("options.txt", "published again");
         File.Delete(Path.Combine(pack.Folder, "files", "mods", "old.jar"));
+        File.Delete(Path.Combine(pack.Folder, "files", "servers.txt"));
         pack.Describe(2, new Dictionary<string, object> { ["config/a.json"] = new { policy = "merge" }, ["options.txt"] = new { policy = "default" } });
         var release = await ApplyLatestAsync();
 
@@ -80,6 +98,7 @@ public sealed class UpdateEngineTests : IDisposable
         Assert.Equal(12, (int)merged["view"]!);
         Assert.Equal("mine", File.ReadAllText(pack.Game("options.txt")));
         Assert.False(File.Exists(pack.Game("mods/old.jar")));
+        Assert.Equal("published", File.ReadAllText(pack.Game("servers.txt")));
         Assert.True(await Engine().IsCurrentAsync(release, pack.GameRoot, default));
     }
 
