@@ -11,7 +11,8 @@ public sealed class LoginHandoff(LauncherPaths paths)
     public PrismAccountSnapshot ReadAccount() => PrismAccountSnapshot.Read(paths);
 
     /// <summary>
-    /// A Prism window left open after a sign-in that already finished is closed.
+    /// A Prism window left open after a sign-in that already finished is closed. A Prism that is
+    /// running this installation's game is not a sign-in window, and is left alone.
     /// </summary>
     public async Task CloseCompletedExistingAsync(LauncherPaths paths, IProgress<UpdateProgress>? progress,
         CancellationToken cancellationToken)
@@ -19,7 +20,8 @@ public sealed class LoginHandoff(LauncherPaths paths)
         var windows = await PrismSignInWindow.FindExistingAsync(paths, cancellationToken);
         try
         {
-            if (windows.Count == 0 || !PrismAccountSnapshot.Read(paths).HasLicensedMicrosoftAccount) return;
+            if (windows.Count == 0 || !PrismAccountSnapshot.Read(paths).HasLicensedMicrosoftAccount ||
+                await new GameProcessGuard(paths).IsGameRunningAsync(cancellationToken)) return;
             progress?.Report(new UpdateProgress("Finishing Microsoft sign-in", "Closing the finished sign-in window", 0, 0));
             foreach (var window in windows) await window.CloseAsync(cancellationToken);
         }

@@ -118,6 +118,33 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
+    public async Task PrismRunningTheGameIsNotClosedAsAFinishedSignIn()
+    {
+        LauncherServiceTests.SignIn(paths);
+        Process Run(string name)
+        {
+            // Copies of a harmless program stand in for Prism and for the game's Java under PrismRoot.
+            var executable = Path.Combine(paths.PrismRoot, "bin", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(executable)!);
+            File.Copy("/bin/sleep", executable);
+            return Process.Start(executable, "60");
+        }
+        using var prism = Run("prismlauncher");
+        using var game = Run("java");
+        try
+        {
+            await new LoginHandoff(paths).CloseCompletedExistingAsync(paths, null, default);
+            Assert.False(prism.HasExited);
+            Assert.False(game.HasExited);
+        }
+        finally
+        {
+            prism.Kill();
+            game.Kill();
+        }
+    }
+
+    [Fact]
     public void VerificationStageComesFromThisLaunchsLogLines()
     {
         LauncherLog.Write(paths, "Pre-launch verification failed.");
@@ -143,6 +170,12 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal("Server not reachable", report.Status);
         Assert.Contains("connection refused", report.Detail);
         Assert.Equal(3, report.Findings.Count);
+
+        // A failure at another host, such as Prism Launcher's download, is checked at that host.
+        var elsewhere = new NetworkFailureException("Setting up Microsoft sign-in", new Uri($"http://127.0.0.2:{address.Port}/"), "", 4, new HttpRequestException("refused"));
+        report = await ConnectionDiagnostics.DiagnoseAsync(new LauncherSettings { ServiceBaseUrl = address.ToString() }, elsewhere, default);
+        Assert.Equal("Server not reachable", report.Status);
+        Assert.StartsWith("127.0.0.2 did not accept", report.Detail);
     }
 
     private sealed class Serve(byte[] body) : HttpMessageHandler
