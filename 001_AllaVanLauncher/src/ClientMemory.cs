@@ -6,11 +6,13 @@ public sealed record ClientMemoryPlan(MachineMemory Machine, bool Automatic, int
 {
     public bool CanLaunch => BlockingReason is null;
     /// <summary>
-    /// A blocked plan is labelled by cause: no usable RAM reported, or too little.
+    /// A blocked plan is labelled by cause: no usable RAM reported (or a bad reading), or too little.
     /// </summary>
-    public string Label => CanLaunch ? (Automatic ? "Auto: " : "Client: ") + GB(MaximumMiB) + " GB" : Machine.UsableMiB <= 0 ? "RAM unavailable" : "RAM too low";
-    public string Description => Machine.UsableMiB <= 0 ? BlockingReason! : GB(Machine.InstalledMiB) + " GB installed · " + GB(Machine.UsableMiB) + " GB usable. " + (CanLaunch ? "Minecraft limit: " + GB(MaximumMiB) + " GB. Maximum for this PC: " + GB(CapacityLimitMiB) + " GB." : BlockingReason!);
+    public string Label => CanLaunch ? (Automatic ? "Auto: " : "Client: ") + GB(MaximumMiB) + " GB" : Unreported ? "RAM unavailable" : "RAM too low";
+    public string Description => Unreported ? BlockingReason! : GB(Machine.InstalledMiB) + " GB installed · " + GB(Machine.UsableMiB) + " GB usable. " + (CanLaunch ? "Minecraft limit: " + GB(MaximumMiB) + " GB. Maximum for this PC: " + GB(CapacityLimitMiB) + " GB." : BlockingReason!);
     public void RequireLaunchCapacity() { if (!CanLaunch) throw new IOException(BlockingReason!); }
+    // The same readings that Resolve blocks as unreported.
+    private bool Unreported => Machine.UsableMiB <= 0 || Machine.InstalledMiB < Machine.UsableMiB;
     public static string GB(long mib) => (mib / 1024.0).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
 }
 

@@ -31,6 +31,7 @@ public partial class MainWindow : Window
     private UpdateProgress? latestProgress;
     private int errorSerial;
     private LauncherUpdateInfo? launcherUpdate;
+    private bool launcherUpdating;
 
     public MainWindow(LauncherPaths paths, bool forceConfigure = false, bool preview = false)
     {
@@ -120,6 +121,8 @@ public partial class MainWindow : Window
         LauncherUpdateButton.IsEnabled = false;
         UpdateButton.IsEnabled = false;
         PlayButton.IsEnabled = false;
+        SignInButton.IsEnabled = false;
+        launcherUpdating = true;
         try
         {
             MemoryNotice.Text = await LauncherUpdate.CheckAndOfferAsync(
@@ -134,6 +137,7 @@ public partial class MainWindow : Window
         finally
         {
             LauncherUpdateButton.IsEnabled = true;
+            launcherUpdating = false;
             // This click does not use the operation field, so Update is re-enabled only if no pack
             // operation began meanwhile.
             UpdateButton.IsEnabled = operation is null;
@@ -162,8 +166,9 @@ public partial class MainWindow : Window
     {
         var signedIn = PrismAccountSnapshot.Read(paths).HasLicensedMicrosoftAccount;
         SignInButton.Content = signedIn ? "Signed in" : "Microsoft sign-in";
-        SignInButton.IsEnabled = operation is null && !signedIn;
-        PlayButton.IsEnabled = playAvailable && operation is null && signedIn;
+        // A launcher self-update keeps sign-in and Play locked, as a pack operation does.
+        SignInButton.IsEnabled = operation is null && !launcherUpdating && !signedIn;
+        PlayButton.IsEnabled = playAvailable && operation is null && !launcherUpdating && signedIn;
         PlayButton.ToolTip = signedIn
             ? null
             : "Sign in with Microsoft before playing.";

@@ -336,13 +336,15 @@ public static class ConfigMerger
     private static int PropertyDelimiter(string source)
     {
         bool escaped = false;
-        for (int index = 0; index < source.Length; index++)
+        // Leading whitespace is skipped, so an indented line splits like an unindented one.
+        int start = source.Length - source.TrimStart().Length;
+        for (int index = start; index < source.Length; index++)
         {
             if (escaped) { escaped = false; continue; }
             if (source[index] == '\\') { escaped = true; continue; }
-            // The first character is never a delimiter, so a line such as "=x" has key "=x".
+            // The key's first character is never a delimiter, so a line such as "=x" has key "=x".
             // Escaped characters never split the key.
-            if (index > 0 && (source[index] is ':' or '=' || char.IsWhiteSpace(source[index]))) return index;
+            if (index > start && (source[index] is ':' or '=' || char.IsWhiteSpace(source[index]))) return index;
         }
         return -1;
     }

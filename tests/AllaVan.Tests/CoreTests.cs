@@ -39,6 +39,7 @@ public sealed class CoreTests
         Assert.Equal("# published\nmine=2\ntheirs = 3\nboth = 3\nadded=1\n",
             Merge("a.properties", "mine=1\ntheirs=1\nboth=1\n", "mine=2\ntheirs=1\nboth=2\nadded=1\n", "# published\nmine=1\ntheirs = 3\nboth = 3\n"));
         Assert.Throws<InvalidDataException>(() => Merge("a.properties", "a=1\n", "a=1\na=2\n", "a=3\n"));
+        Assert.Equal("a=2\n  b = 3\n", Merge("a.properties", "\t\ta=1\n  b = 1\n", "\t\ta=2\n  b = 1\n", "\t\ta=1\n  b = 3\n"));
         Assert.Throws<InvalidDataException>(() => Merge("a.yaml", "a: 1", "a: 2", "a: 3"));
     }
 
