@@ -8,11 +8,9 @@ public sealed record ClientMemoryPlan(MachineMemory Machine, bool Automatic, int
     /// <summary>
     /// A blocked plan is labelled by cause: no usable RAM reported (or a bad reading), or too little.
     /// </summary>
-    public string Label => CanLaunch ? (Automatic ? "Auto: " : "Client: ") + GB(MaximumMiB) + " GB" : Unreported ? "RAM unavailable" : "RAM too low";
-    public string Description => Unreported ? BlockingReason! : GB(Machine.InstalledMiB) + " GB installed · " + GB(Machine.UsableMiB) + " GB usable. " + (CanLaunch ? "Minecraft limit: " + GB(MaximumMiB) + " GB. Maximum for this PC: " + GB(CapacityLimitMiB) + " GB." : BlockingReason!);
+    public string Label => CanLaunch ? (Automatic ? "Auto: " : "Client: ") + GB(MaximumMiB) + " GB" : Machine.Unreported ? "RAM unavailable" : "RAM too low";
+    public string Description => Machine.Unreported ? BlockingReason! : GB(Machine.InstalledMiB) + " GB installed · " + GB(Machine.UsableMiB) + " GB usable. " + (CanLaunch ? "Minecraft limit: " + GB(MaximumMiB) + " GB. Maximum for this PC: " + GB(CapacityLimitMiB) + " GB." : BlockingReason!);
     public void RequireLaunchCapacity() { if (!CanLaunch) throw new IOException(BlockingReason!); }
-    // The same readings that Resolve blocks as unreported.
-    private bool Unreported => Machine.UsableMiB <= 0 || Machine.InstalledMiB < Machine.UsableMiB;
     public static string GB(long mib) => (mib / 1024.0).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
 }
 
@@ -21,8 +19,7 @@ public static class ClientMemory
     public static ClientMemoryPlan Resolve(LauncherSettings settings, MachineMemory machine)
     {
         var automatic = settings.UseAutomaticMemory;
-        // Usable RAM above installed RAM is treated as a bad reading, the same as a missing one.
-        if (machine.UsableMiB <= 0 || machine.InstalledMiB < machine.UsableMiB)
+        if (machine.Unreported)
             return new ClientMemoryPlan(machine, automatic, 0, 0, null, "Windows could not report usable RAM. Restart AllaVan before playing.");
         // Capacity is the least of 32 GB, half of installed RAM, and usable RAM minus 3 GB,
         // rounded down to 256 MiB. Example: 16384 installed, 15000 usable gives min(8192, 11928) =

@@ -7,6 +7,9 @@ namespace AllaVan.Launcher;
 /// </summary>
 public sealed record MachineMemory(long InstalledMiB, long UsableMiB)
 {
+    // Usable RAM above installed RAM is treated as a bad reading, the same as a missing one.
+    public bool Unreported => UsableMiB <= 0 || InstalledMiB < UsableMiB;
+
     [StructLayout(LayoutKind.Sequential)]
     private struct MemoryStatus
     {
