@@ -95,11 +95,11 @@ public static class ConfigMerger
             foreach (var key in (bases?.Select(pair => pair.Key) ?? []).Concat(left.Select(pair => pair.Key)).Concat(right.Select(pair => pair.Key)).Distinct(StringComparer.Ordinal))
             {
                 bool hasBase = bases?.ContainsKey(key) == true, hasOurs = left.ContainsKey(key), hasTheirs = right.ContainsKey(key);
-                JsonNode? before = hasBase ? bases![key] : null, ours2 = hasOurs ? left[key] : null, theirs2 = hasTheirs ? right[key] : null;
-                if (EqualJson(hasOurs, ours2, hasBase, before)) { if (hasTheirs) target[key] = theirs2?.DeepClone(); }
-                else if (EqualJson(hasTheirs, theirs2, hasBase, before) || EqualJson(hasOurs, ours2, hasTheirs, theirs2)) { if (hasOurs) target[key] = ours2?.DeepClone(); }
-                else if (ours2 is JsonObject && theirs2 is JsonObject && (before is null || before is JsonObject)) target[key] = MergeNode(before, ours2, theirs2);
-                else if (hasTheirs) target[key] = theirs2?.DeepClone();
+                JsonNode? before = hasBase ? bases![key] : null, ourValue = hasOurs ? left[key] : null, theirValue = hasTheirs ? right[key] : null;
+                if (EqualJson(hasOurs, ourValue, hasBase, before)) { if (hasTheirs) target[key] = theirValue?.DeepClone(); }
+                else if (EqualJson(hasTheirs, theirValue, hasBase, before) || EqualJson(hasOurs, ourValue, hasTheirs, theirValue)) { if (hasOurs) target[key] = ourValue?.DeepClone(); }
+                else if (ourValue is JsonObject && theirValue is JsonObject && (before is null || before is JsonObject)) target[key] = MergeNode(before, ourValue, theirValue);
+                else if (hasTheirs) target[key] = theirValue?.DeepClone();
             }
             return target;
         }
@@ -149,7 +149,7 @@ public static class ConfigMerger
             foreach (var pair in table)
                 if (pair.Value is string text && (text.StartsWith('\n') || text.StartsWith('\r')) &&
                     metadata.TryGetProperty(pair.Key, out var property) && property is not null)
-                    (property.DisplayKind, property.StringStyle) = (TomlPropertyDisplayKind.Default, (TomlStringStyle?)null);
+                    (property.DisplayKind, property.StringStyle) = (TomlPropertyDisplayKind.Default, null);
         // Only top-level tables that contain table arrays at some depth are copied into a new
         // table. The copy carries the same metadata and the same order of keys.
         if (table.Kind != ObjectKind.Table || !ContainsTableArray(table)) return table;
@@ -280,11 +280,7 @@ public static class ConfigMerger
                 // Each unescaped backslash-newline and the leading whitespace of the next line are
                 // removed. Paired backslashes before it are kept for DecodeProperty. For example,
                 // "a\\\\\\\n  b" becomes "a\\\\b".
-                string text = Regex.Replace(logical, @"(?<!\\)(?:\\\\)*\\\n[ \t\f]*", match =>
-                {
-                    var value = match.Value; var suffix = value.TrimEnd([' ', '\t', '\f'])[..^1];
-                    return suffix[..^1];
-                });
+                string text = Regex.Replace(logical, @"(?<!\\)(?:\\\\)*\\\n[ \t\f]*", match => match.Value.TrimEnd([' ', '\t', '\f'])[..^2]);
                 int delimiter = PropertyDelimiter(text);
                 // With no delimiter the whole line is the key and the value is empty.
                 string rawKey = delimiter < 0 ? text.TrimStart() : text[..delimiter].TrimStart();

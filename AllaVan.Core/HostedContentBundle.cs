@@ -38,9 +38,9 @@ internal static class HostedContentBundle
         if (!Directory.Exists(cacheDirectory)) throw new IOException("The verified content cache is missing.");
         // A fresh suffix per call keeps concurrent or leftover downloads and staging folders from
         // colliding, since the download is opened with CreateNew.
-        var entropy = Guid.NewGuid().ToString("N");
-        var download = Path.Combine(cacheDirectory, "bundle-download-" + entropy);
-        var staging = Path.Combine(cacheDirectory, "bundle-staging-" + entropy);
+        var suffix = Guid.NewGuid().ToString("N");
+        var download = Path.Combine(cacheDirectory, "bundle-download-" + suffix);
+        var staging = Path.Combine(cacheDirectory, "bundle-staging-" + suffix);
         var staged = new List<(string Temporary, string Final)>();
         // Starting at -200 lets the first unforced report through at once.
         long lastReport = -200;

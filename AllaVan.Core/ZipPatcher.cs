@@ -71,7 +71,7 @@ public static class ZipPatcher
         // Names are merged once each and sorted ordinally, so the same inputs always yield the
         // same entry order; entries also get no compression, a fixed 1980 timestamp and cleared
         // attributes.
-        foreach (var entryName in input.Entries.Select(item => item.FullName).Concat(changes.Keys).Distinct(StringComparer.Ordinal).OrderBy(result => result, StringComparer.Ordinal))
+        foreach (var entryName in input.Entries.Select(item => item.FullName).Concat(changes.Keys).Distinct(StringComparer.Ordinal).OrderBy(name => name, StringComparer.Ordinal))
         {
             var original = input.GetEntry(entryName);
             var entry = archive.CreateEntry(entryName, CompressionLevel.NoCompression);
@@ -83,7 +83,7 @@ public static class ZipPatcher
                 if (change.Edits is { Count: > 0 } edits)
                 {
                     using var oldContent = new MemoryStream();
-                    using (var source2 = original!.Open()) source2.CopyTo(oldContent);
+                    using (var oldStream = original!.Open()) oldStream.CopyTo(oldContent);
                     var buffer = oldContent.ToArray(); var ranges = new HashSet<int>(); var budget = 0;
                     foreach (var edit in change.Edits)
                     {
