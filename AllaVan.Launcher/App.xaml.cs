@@ -22,23 +22,22 @@ namespace AllaVan.Launcher
                 paths = new LauncherPaths(installRoot);
             }
 
-            var logPaths = paths;
             NetworkRetry.Retrying += (stage, host, attempt, reason) =>
                 LauncherLog.Write(
-                    logPaths,
+                    paths,
                     $"Retrying: {stage} at {host} failed (attempt {attempt} of {NetworkRetry.MaxAttempts}): {reason}.");
 
             if (e.Args is ["--render-preview", var previewTarget])
             {
-                var preview = false;
+                var rendered = false;
                 try
                 {
                     var window = new MainWindow(paths, forceConfigure: false, preview: true);
                     var previewRoot = (FrameworkElement)window.Content;
 
                     var outputSize = new Size(650, 480);
-                    previewRoot.Measure(new Size(650, 480));
-                    previewRoot.Arrange(new Rect(0, 0, 650, 480));
+                    previewRoot.Measure(outputSize);
+                    previewRoot.Arrange(new Rect(0, 0, outputSize.Width, outputSize.Height));
                     previewRoot.UpdateLayout();
 
                     var visual = new System.Windows.Media.DrawingVisual();
@@ -64,14 +63,14 @@ namespace AllaVan.Launcher
                     Directory.CreateDirectory(Path.GetDirectoryName(previewPath)!);
                     using var file = File.Create(previewPath);
                     encoder.Save(file);
-                    preview = true;
+                    rendered = true;
                 }
                 catch (Exception exception)
                 {
                     LauncherLog.Write(paths, "Preview failed: " + LauncherLog.SafeMessage(exception));
                 }
 
-                Shutdown(preview ? 0 : 1);
+                Shutdown(rendered ? 0 : 1);
                 return;
             }
 

@@ -29,10 +29,10 @@ public static class ClientMemory
             return new ClientMemoryPlan(machine, automatic, 0, capacity, null, "This PC has too little usable RAM for the pack's 4 GB minimum while leaving room for Windows. At least 8 GB of system RAM is needed; hardware reservations can require more.");
         // Automatic mode takes 10 GB, or less when capacity is lower; a manual setting is capped
         // to capacity.
-        var title = automatic ? Math.Min(10240, capacity) : Math.Min(settings.MemoryMiB, capacity);
+        var maximum = automatic ? Math.Min(10240, capacity) : Math.Min(settings.MemoryMiB, capacity);
         var warnings = new List<string>();
-        if (!automatic && title < settings.MemoryMiB) warnings.Add("Your saved limit was capped to " + ClientMemoryPlan.GB(title) + " GB to leave room for Windows.");
-        if (title < 6144) warnings.Add("Low RAM: this large pack may still run out of memory. Close other apps before playing.");
-        return new ClientMemoryPlan(machine, automatic, title, capacity, warnings.Count == 0 ? null : string.Join(" ", warnings), null);
+        if (!automatic && maximum < settings.MemoryMiB) warnings.Add("Your saved limit was capped to " + ClientMemoryPlan.GB(maximum) + " GB to leave room for Windows.");
+        if (maximum < 6144) warnings.Add("Low RAM: this large pack may still run out of memory. Close other apps before playing.");
+        return new ClientMemoryPlan(machine, automatic, maximum, capacity, warnings.Count == 0 ? null : string.Join(" ", warnings), null);
     }
 }

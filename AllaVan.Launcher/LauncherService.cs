@@ -20,7 +20,6 @@ using System.Windows;
 using System.Windows.Threading;
 using AllaVan.Contracts;
 using AllaVan.Core;
-using UpdateEngine = AllaVan.Core.UpdateEngine;
 
 namespace AllaVan.Launcher;
 
@@ -313,19 +312,19 @@ public sealed class LauncherService {
             }
             // A backend path from an earlier successful run in this instance is reused if it is
             // still a real file. Repair ignores it and asks the backend again.
-            var interrupted = verifyExisting ? null : preparedBackend;
-            var executable = interrupted is not null
-                && File.Exists(interrupted)
-                && (File.GetAttributes(interrupted) & FileAttributes.ReparsePoint) == 0
-                    ? interrupted
+            var earlier = verifyExisting ? null : preparedBackend;
+            var executable = earlier is not null
+                && File.Exists(earlier)
+                && (File.GetAttributes(earlier) & FileAttributes.ReparsePoint) == 0
+                    ? earlier
                     : await backend.EnsureAsync(progress, cancellationToken);
             if (!Path.IsPathFullyQualified(executable)) {
                 throw new InvalidDataException("The Prism backend path is invalid.");
             }
             // Processes are checked again before the instance is configured, since the download
             // may have taken long enough for the game or sign-in window to start.
-            var (beforeGamePatch, prismAfterVerify) = await ReadProcessStatusAsync(cancellationToken);
-            if (beforeGamePatch || prismAfterVerify) {
+            var (gameStarted, prismStarted) = await ReadProcessStatusAsync(cancellationToken);
+            if (gameStarted || prismStarted) {
                 throw new IOException("Close the AllaVan game and sign-in window before completing the update.");
             }
             PrismInstance.Configure(paths, settings, release, launcherExecutable, machine);

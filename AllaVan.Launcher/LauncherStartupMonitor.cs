@@ -93,16 +93,16 @@ public sealed class LauncherStartupMonitor
             {
                 // The launch counts as failed if the game was never seen or the launcher exited
                 // nonzero.
-                bool bridgeFailed = !gameSeen || exitCode != 0;
+                bool launchFailed = !gameSeen || exitCode != 0;
                 return new LauncherStartupUpdate(
-                    bridgeFailed
+                    launchFailed
                         ? (gameSeen ? "Minecraft stopped" : "Minecraft did not start")
                         : "Minecraft closed",
-                    bridgeFailed
+                    launchFailed
                         ? "The official launcher stopped. Open logs for details, then try again."
                         : "Ready when you are. Play checks the latest signed release again.",
                     Finished: true,
-                    Failed: bridgeFailed);
+                    Failed: launchFailed);
             }
             return new LauncherStartupUpdate(
                 "Finishing launch",

@@ -27,6 +27,5 @@ public sealed record LauncherUpdateInfo(string Version, string Sha256, long Size
     /// A strictly greater version is required; an equal version is not an update.
     /// </summary>
     public bool IsNewerThanCurrent =>
-        AllaVan.Launcher.LauncherVersion.Parse(Version) >
-        AllaVan.Launcher.LauncherVersion.Parse(AllaVan.Launcher.LauncherVersion.Current);
+        LauncherVersion.Parse(Version) > LauncherVersion.Parse(LauncherVersion.Current);
 }

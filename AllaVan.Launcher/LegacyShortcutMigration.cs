@@ -74,9 +74,9 @@ public static partial class LegacyShortcutMigration
                 return;
             legacyShortcut = ((dynamic)shell).CreateShortcut(legacy);
             dynamic legacyLink = legacyShortcut;
-            string target = (string)legacyLink.TargetPath;
-            string workingDirectory = (string)legacyLink.WorkingDirectory;
-            string arguments = (string)legacyLink.Arguments;
+            string target = legacyLink.TargetPath;
+            string workingDirectory = legacyLink.WorkingDirectory;
+            string arguments = legacyLink.Arguments;
             if (!IsOwnedLegacyShortcut(
                     target,
                     workingDirectory,

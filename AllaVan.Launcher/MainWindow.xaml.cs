@@ -268,9 +268,9 @@ public partial class MainWindow : Window
                 var started = DateTimeOffset.UtcNow;
                 // The started process is only watched and refreshed; disposing it releases the
                 // handle without stopping the official launcher.
-                using var _ = Process.Start(launch)
+                using var prism = Process.Start(launch)
                     ?? throw new IOException("The official launcher could not start.");
-                await MonitorStartupAsync(_, started, token);
+                await MonitorStartupAsync(prism, started, token);
             }
             else
                 ShowReady(await Task.Run(() => repair ? service.RepairAsync(progress, token)

@@ -14,7 +14,7 @@ namespace AllaVan.Launcher;
 /// </summary>
 public sealed partial class PrismAccountSignOut(LauncherPaths paths, IManagedProcessProbe? processes = null)
 {
-    private const int MaximumAccountBytes = 2_097_152;
+    internal const int MaximumAccountBytes = 2_097_152;
     private readonly IManagedProcessProbe processProbe = processes ?? new GameProcessGuard(paths);
 
     /// <summary>

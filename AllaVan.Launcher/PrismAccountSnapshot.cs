@@ -33,7 +33,7 @@ public sealed class PrismAccountSnapshot
         try
         {
             if (!File.Exists(path) || (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0 ||
-                new FileInfo(path).Length > 2_097_152)
+                new FileInfo(path).Length > PrismAccountSignOut.MaximumAccountBytes)
                 return Empty;
             using var document = JsonDocument.Parse(File.ReadAllBytes(path));
             if (document.RootElement.ValueKind != JsonValueKind.Object ||

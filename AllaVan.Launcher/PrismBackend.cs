@@ -37,9 +37,9 @@ public sealed class PrismBackend(HttpClient client, LauncherPaths paths) : IPris
         if (File.Exists(executable) && File.Exists(marker) && File.ReadAllText(marker) == Download.Sha256)
             return executable;
         Directory.CreateDirectory(paths.Root);
-        var entropy = Guid.NewGuid().ToString("N");
-        var archive = Path.Combine(paths.Root, "prism-download-" + entropy + ".zip");
-        var staging = Path.Combine(paths.Root, "prism-staging-" + entropy);
+        var suffix = Guid.NewGuid().ToString("N");
+        var archive = Path.Combine(paths.Root, "prism-download-" + suffix + ".zip");
+        var staging = Path.Combine(paths.Root, "prism-staging-" + suffix);
         try
         {
             await NetworkRetry.RunAsync("Setting up Microsoft sign-in", Download.Url, "Prism Launcher", async token =>
